@@ -64,7 +64,8 @@ public class SendCommand:IExternalCommand{public Result Execute(ExternalCommandD
 public class StopCommand:IExternalCommand{public Result Execute(ExternalCommandData data,ref string message,ElementSet elements){Bridge.Stop();return Result.Succeeded;}}
 static class Bridge
 {
- const string Base="https://studio-api.example";
+ // AEC_NEXUS_STUDIO_URL points the add-in at another studio, such as the stand-in on this machine.
+ static readonly string Base=Environment.GetEnvironmentVariable("AEC_NEXUS_STUDIO_URL")??"https://studio-api.example";
  /// <summary>
  /// The 25 second timeout applies to every Call, including each pairing and request poll.
  /// </summary>
