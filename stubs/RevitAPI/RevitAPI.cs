@@ -36,9 +36,9 @@ public class FilteredElementCollector(Document document):IEnumerable<Element>{
  public FilteredElementCollector WherePasses(ElementFilter elementFilter){filter=elementFilter;return this;}
  public IEnumerator<Element> GetEnumerator()=>document.Elements.Where(element=>filter?.Passes(element)??true).GetEnumerator();
  IEnumerator IEnumerable.GetEnumerator()=>GetEnumerator();}
-public enum ExportRange{CurrentView,VisibleRegionOfCurrentView,SetOfViews}
-public enum ZoomFitType{FitToPage,Zoom}
-public enum ImageFileType{BMP,JPEGLossless,JPEGMedium,JPEGSmart,PNG,TIFF}
+public enum ExportRange{CurrentView}
+public enum ZoomFitType{FitToPage}
+public enum ImageFileType{JPEGLossless}
 public class ImageExportOptions:IDisposable{public ExportRange ExportRange{get;set;}public string FilePath{get;set;}="";public ZoomFitType ZoomType{get;set;}public int PixelSize{get;set;}
  public ImageFileType HLRandWFViewsFileType{get;set;}public ImageFileType ShadowViewsFileType{get;set;}public void Dispose(){}}
 public class FamilyParameter{public Definition Definition{get;set;}=new();public StorageType StorageType{get;set;}}
@@ -62,8 +62,7 @@ public class PushButtonData(string name,string text,string assemblyName,string c
  public string Name=>name;public string Text=>text;public string AssemblyName=>assemblyName;public string ClassName=>className;public ImageSource? Image{get;set;}public ImageSource? LargeImage{get;set;}}
 public class RibbonPanel(string name){public string Name=>name;public List<PushButtonData> Items{get;}=[];public void AddItem(PushButtonData item)=>Items.Add(item);}
 public class UIControlledApplication{
- public List<RibbonPanel> Panels{get;}=[];
- public RibbonPanel CreateRibbonPanel(string name){var panel=new RibbonPanel(name);Panels.Add(panel);return panel;}
+ public RibbonPanel CreateRibbonPanel(string name)=>new(name);
  public event EventHandler<IdlingEventArgs>? Idling;
  // Called by the host when it has nothing to do, as Revit raises Idling, with the UIApplication as sender.
  public void RaiseIdling(UIApplication application)=>Idling?.Invoke(application,new IdlingEventArgs());}
