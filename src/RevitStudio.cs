@@ -173,7 +173,7 @@ static class Bridge
  }
  /// <summary>
  /// Every 4 seconds this asks the server for a pending request and queues any id it finds while no
- /// export is running. Any error other than cancellation disables sending and clears lifetime, so
+ /// export is running. Any error other than Stop's cancellation, a timeout included, disables sending and clears lifetime, so
  /// the next publish starts a new poll.
  /// </summary>
  static async Task Poll(CancellationToken cancel){
@@ -184,7 +184,7 @@ static class Bridge
     string? found=data["request_id"]?.ToString();
     if(found is not null&&working==0)Interlocked.Exchange(ref pending,found);
    }
-  }catch(OperationCanceledException){}
+  }catch(OperationCanceledException) when(cancel.IsCancellationRequested){}
   catch(Exception exception){enabled=false;lifetime=null;notice="Studio connection paused: "+exception.Message;}
  }
  public static void Stop(){

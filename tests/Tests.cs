@@ -23,7 +23,7 @@ public class ByName:ITestCaseOrderer{public IEnumerable<T> OrderTestCases<T>(IEn
 // Bridge holds static state, so these run one at a time in the order the jobs follow.
 [TestCaseOrderer("Tests.ByName","Tests")]
 public class Jobs{
- static readonly string Studio,Session,Picture=Path.Combine(AppContext.BaseDirectory,"view.jpg");
+ static readonly Process Server;static readonly string Studio,Session,Picture=Path.Combine(AppContext.BaseDirectory,"view.jpg");
  static readonly HttpClient Http=new();static readonly StringWriter Output=new();static readonly TextWriter Dialogs=TextWriter.Synchronized(Output);
  static readonly UIControlledApplication Revit=new();static readonly App App=new();static readonly Document Document=new(){Title="Clinic"};
  static readonly ExternalCommandData Data=new(){Application=new UIApplication{ActiveUIDocument=new UIDocument(Document)}};
@@ -35,8 +35,8 @@ public class Jobs{
   Environment.SetEnvironmentVariable("XDG_DATA_HOME",home);Environment.SetEnvironmentVariable("AEC_NEXUS_STUDIO_URL",Studio);
   Environment.SetEnvironmentVariable("PATH",Path.Combine(root,"stubs")+Path.PathSeparator+Environment.GetEnvironmentVariable("PATH"));
   var dll=Directory.GetFiles(Path.Combine(root,"stubs","Studio","bin"),"Studio.dll",SearchOption.AllDirectories)[0];
-  var server=Process.Start(new ProcessStartInfo("dotnet",[dll,"--urls",Studio]){RedirectStandardOutput=true})!;server.BeginOutputReadLine();
-  AppDomain.CurrentDomain.ProcessExit+=(_,_)=>server.Kill();
+  Server=Process.Start(new ProcessStartInfo("dotnet",[dll,"--urls",Studio]){RedirectStandardOutput=true})!;Server.BeginOutputReadLine();
+  AppDomain.CurrentDomain.ProcessExit+=(_,_)=>Server.Kill();
   while(true)try{Page("/studio");break;}catch{Thread.Sleep(200);}
   Console.SetOut(Dialogs);
   // WPF cannot load the ribbon icons here, so make the Idling subscription that OnStartup makes after them.
@@ -72,8 +72,12 @@ public class Jobs{
   Send(new(){Name="Level 1",ViewType=ViewType.FloorPlan,Picture=Picture});
   Until(_=>Page("/studio").Contains("Level 1 (plan)"));
   var source=Regex.Match(Page("/studio"),"/studio/request/([^\"]+)").Groups[1].Value;
-  var asked=Regex.Match(Http.PostAsync(Studio+"/studio/request/"+source,null).Result.Content.ReadAsStringAsync().Result,"request ([0-9a-f-]+)").Groups[1].Value;
-  Until(_=>Page("/studio").Contains("Answers request: "+asked));
+  string Ask()=>Regex.Match(Http.PostAsync(Studio+"/studio/request/"+source,null).Result.Content.ReadAsStringAsync().Result,"request ([0-9a-f-]+)").Groups[1].Value;
+  var asked=Ask();Until(_=>Page("/studio").Contains("Answers request: "+asked));
+  // A studio slower than the client's 25 s timeout pauses sharing with a notice, and the next send polls again.
+  Process.Start("kill",["-STOP",Server.Id+""])!.WaitForExit();Thread.Sleep(30000);Process.Start("kill",["-CONT",Server.Id+""])!.WaitForExit();
+  Until(shown=>shown.Contains("Studio connection paused"));
+  Send(Document.ActiveView);asked=Ask();Until(_=>Page("/studio").Contains("Answers request: "+asked));
  }
  [Fact] public void D_ViewsAreRefusedOrMappedToKinds(){
   foreach(var view in new View[]{new(){ViewType=ViewType.Schedule},new(){ViewType=ViewType.ProjectBrowser},new(){ViewType=ViewType.FloorPlan,IsTemplate=true}})
