@@ -240,12 +240,11 @@ public static class NativeReader
     // Strings are read raw and other values are formatted with units. Element ids and integers
     // fall back to their plain numbers when no formatted value exists.
     string?value=p.StorageType==Autodesk.Revit.DB.StorageType.String?p.AsString():p.AsValueString();
-    if(value is null&&p.StorageType==Autodesk.Revit.DB.StorageType.ElementId){var id=p.AsElementId().Value;value=id.ToString();}
-    if(value is null&&p.StorageType==Autodesk.Revit.DB.StorageType.Integer){var number=p.AsInteger();value=number.ToString();}
+    if(value is null&&p.StorageType==Autodesk.Revit.DB.StorageType.ElementId)value=p.AsElementId().Value.ToString();
+    if(value is null&&p.StorageType==Autodesk.Revit.DB.StorageType.Integer)value=p.AsInteger().ToString();
     if(!string.IsNullOrWhiteSpace(value))text.Append("\n"+p.Definition.Name+": "+value);
    }
-   var id2=element.Id.Value;
-   var item=new NativeItem(id2.ToString(),Cut(kind,100),Cut(name,500),Cut(text.ToString(),5000));
+   var item=new NativeItem(element.Id.Value.ToString(),Cut(kind,100),Cut(name,500),Cut(text.ToString(),5000));
    // bytes counts characters of each item's JSON, not encoded bytes.
    bytes+=System.Text.Json.JsonSerializer.Serialize(item).Length;items.Add(item);
   }
