@@ -194,7 +194,7 @@ static class Bridge
   // The server-side view is removed in the background, and any failure is ignored.
   if(token is not null)_=Task.Run(async()=>{try{await Call(HttpMethod.Delete,"/api/desktop/views/"+source);}catch{}});
  }
- public static void ReadNative(Autodesk.Revit.DB.Document doc)
+ public static void ReadNative(Document doc)
  {
   if(token is null&&File.Exists(Path.Combine(Store,"session.dat")))token=Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(Store,"session.dat")),null,DataProtectionScope.CurrentUser));
   if(token is null)throw new InvalidOperationException("Choose Connect to Web Studio and sign in to AEC Nexus first.");
@@ -217,52 +217,52 @@ public static class NativeReader
  /// The OR of the type and non-type filters collects every element and element type. Each becomes
  /// one item whose text holds its category, sheet, family or note fields and its parameter values.
  /// </summary>
- public static object Read(Autodesk.Revit.DB.Document doc)
+ public static object Read(Document doc)
  {
   var items=new List<NativeItem>();bool truncated=false;int bytes=0;
-  foreach(var element in new Autodesk.Revit.DB.FilteredElementCollector(doc).WherePasses(
-   new Autodesk.Revit.DB.LogicalOrFilter(new Autodesk.Revit.DB.ElementIsElementTypeFilter(false),
-   new Autodesk.Revit.DB.ElementIsElementTypeFilter(true))))
+  foreach(var element in new FilteredElementCollector(doc).WherePasses(
+   new LogicalOrFilter(new ElementIsElementTypeFilter(false),
+   new ElementIsElementTypeFilter(true))))
   {
-   if(element is Autodesk.Revit.DB.RevitLinkInstance)continue;
+   if(element is RevitLinkInstance)continue;
    // Limits are checked before each item is added, so the last item can pass them: at 699,990 plus
    // a 4,000 character item the total is 703,990, and the next element sets truncated.
    if(items.Count>=10000||bytes>700000){truncated=true;break;}
    string name=element.Name??"",kind=element.Category?.Name??element.GetType().Name;
    var text=new StringBuilder("Category: "+kind);
-   if(element is Autodesk.Revit.DB.TextNote note)text.Append("\nText: "+note.Text);
-   if(element is Autodesk.Revit.DB.ViewSheet sheet)text.Append("\nSheet: "+sheet.SheetNumber+" "+sheet.Name);
-   if(element is Autodesk.Revit.DB.FamilySymbol symbol)text.Append("\nFamily: "+symbol.FamilyName);
-   if(element is Autodesk.Revit.DB.FamilyInstance instance)text.Append("\nFamily: "+instance.Symbol.FamilyName+"; Type: "+instance.Symbol.Name);
-   foreach(Autodesk.Revit.DB.Parameter p in element.Parameters){
+   if(element is TextNote note)text.Append("\nText: "+note.Text);
+   if(element is ViewSheet sheet)text.Append("\nSheet: "+sheet.SheetNumber+" "+sheet.Name);
+   if(element is FamilySymbol symbol)text.Append("\nFamily: "+symbol.FamilyName);
+   if(element is FamilyInstance instance)text.Append("\nFamily: "+instance.Symbol.FamilyName+"; Type: "+instance.Symbol.Name);
+   foreach(Parameter p in element.Parameters){
     // The parameter loop stops once the text exceeds 4500 characters; Cut later caps it at 5000.
-    if(text.Length>4500)break;if(!p.HasValue||p.StorageType==Autodesk.Revit.DB.StorageType.None)continue;
+    if(text.Length>4500)break;if(!p.HasValue||p.StorageType==StorageType.None)continue;
     // Strings are read raw and other values are formatted with units. Element ids and integers
     // fall back to their plain numbers when no formatted value exists.
-    string?value=p.StorageType==Autodesk.Revit.DB.StorageType.String?p.AsString():p.AsValueString();
-    if(value is null&&p.StorageType==Autodesk.Revit.DB.StorageType.ElementId)value=p.AsElementId().Value.ToString();
-    if(value is null&&p.StorageType==Autodesk.Revit.DB.StorageType.Integer)value=p.AsInteger().ToString();
+    string?value=p.StorageType==StorageType.String?p.AsString():p.AsValueString();
+    if(value is null&&p.StorageType==StorageType.ElementId)value=p.AsElementId().Value.ToString();
+    if(value is null&&p.StorageType==StorageType.Integer)value=p.AsInteger().ToString();
     if(!string.IsNullOrWhiteSpace(value))text.Append("\n"+p.Definition.Name+": "+value);
    }
    var item=new NativeItem(element.Id.Value.ToString(),Cut(kind,100),Cut(name,500),Cut(text.ToString(),5000));
    // bytes counts characters of each item's JSON, not encoded bytes.
-   bytes+=System.Text.Json.JsonSerializer.Serialize(item).Length;items.Add(item);
+   bytes+=JsonSerializer.Serialize(item).Length;items.Add(item);
   }
   // Family documents add one item per family type, with values read through FamilyManager, unless
   // element reading was already truncated.
   if(doc.IsFamilyDocument&&!truncated)
-   foreach(Autodesk.Revit.DB.FamilyType type in doc.FamilyManager.Types)
+   foreach(FamilyType type in doc.FamilyManager.Types)
    {
     var text=new StringBuilder("Family type: "+type.Name);
-    foreach(Autodesk.Revit.DB.FamilyParameter p in doc.FamilyManager.Parameters){
+    foreach(FamilyParameter p in doc.FamilyManager.Parameters){
      if(text.Length>4500)break;
-     string? value=p.StorageType==Autodesk.Revit.DB.StorageType.String?type.AsString(p):type.AsValueString(p);
+     string? value=p.StorageType==StorageType.String?type.AsString(p):type.AsValueString(p);
      if(value is not null)text.Append("\n"+p.Definition.Name+": "+value);
     }
     if(items.Count>=10000||bytes>700000){truncated=true;break;}
     // Family types get ids from the running item count, e.g. "family-type:42".
     var item=new NativeItem("family-type:"+items.Count,"family type",Cut(type.Name,500),Cut(text.ToString(),5000));
-    items.Add(item);bytes+=System.Text.Json.JsonSerializer.Serialize(item).Length;
+    items.Add(item);bytes+=JsonSerializer.Serialize(item).Length;
    }
   // An unsaved document has an empty PathName, so the name comes from the title plus an extension
   // chosen by document kind.
